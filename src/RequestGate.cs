@@ -6,6 +6,8 @@
 using System.Collections.Generic;
 namespace PortableTerminal
 {
+    // Player actions sent to the host, one byte on the wire.
+    internal enum Request : byte { Deploy, Pack, Use, Release, Ping }
     // Per-client server freshness and cooldown decision. Sequence zero is always rejected.
     internal sealed class RequestGate
     {
