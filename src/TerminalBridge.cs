@@ -12,16 +12,18 @@ namespace PortableTerminal
     {
         private readonly Plugin plugin;
         /// <summary>
-        /// The open session's device, or null when none is open; failedToken is the lease token
-        /// whose opening failed, so that lease is not tried again.
+        /// The open session's device, or null when none is open; ended is the token of a lease of
+        /// the local client whose session failed or was quit here, so it is not opened again while
+        /// its release travels to the host.
         /// </summary>
-        private ulong? device; private PortableMarker marker; private DisplayBinding binding; private uint failedToken;
+        private ulong? device; private PortableMarker marker; private DisplayBinding binding; private uint? ended;
         internal TerminalBridge(Plugin plugin) { this.plugin = plugin; }
         private bool Mine => NetworkManager.Singleton && plugin.LeaseOwner == NetworkManager.Singleton.LocalClientId && plugin.LeaseDevice.HasValue;
         internal void Tick()
         {
-            if (device == null) { if (Mine && plugin.LeaseToken != failedToken) Open(plugin.LeaseDevice.Value); }
-            else if (!Mine || plugin.LeaseDevice != device) Close();
+            if (device != null && (!Mine || plugin.LeaseDevice != device)) Close();
+            if (!Mine) ended = null;
+            else if (device == null && plugin.LeaseToken != ended) Open(plugin.LeaseDevice.Value);
         }
         /// <summary>
         /// Waits for the device, the ship terminal and the local player, then borrows the canvas and
@@ -47,7 +49,7 @@ namespace PortableTerminal
             catch (Exception ex)
             {
                 plugin.Error("Opening portable terminal session", ex);
-                failedToken = plugin.LeaseToken; Close(); plugin.ReleaseLocal();
+                ended = plugin.LeaseToken; Close(); plugin.ReleaseLocal();
             }
         }
         internal void LateTick() { if (device != null) binding?.LateTick(); }
@@ -67,7 +69,7 @@ namespace PortableTerminal
             if (player && player.inTerminalMenu && ship) ship.QuitTerminal();
             plugin.LogInfo("Portable terminal session closed.");
         }
-        internal void OnQuit() { if (device != null) { plugin.ReleaseLocal(); Close(); } }
+        internal void OnQuit() { if (device != null) { ended = plugin.LeaseToken; plugin.ReleaseLocal(); Close(); } }
         internal bool ShipTriggerBusy(Terminal ship) => ship.terminalTrigger && ship.terminalTrigger.isPlayingSpecialAnimation;
         internal bool IsLockedShipTrigger(InteractTrigger trigger)
         {
