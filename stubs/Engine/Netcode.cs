@@ -148,9 +148,10 @@ namespace Unity.Netcode
                 }
                 catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException) { Lost(pair.Key); continue; }
                 var pending = pair.Value.Pending;
-                while (IsListening && pending.Count >= 4 && pending.Count >= 4 + BitConverter.ToInt32(pending.ToArray(), 0))
+                while (IsListening && pending.Count >= 4)
                 {
-                    int length = BitConverter.ToInt32(pending.ToArray(), 0); var frame = pending.Skip(4).Take(length).ToArray(); pending.RemoveRange(0, 4 + length);
+                    int length = BitConverter.ToInt32(pending.GetRange(0, 4).ToArray(), 0); if (pending.Count < 4 + length) break;
+                    var frame = pending.GetRange(4, length).ToArray(); pending.RemoveRange(0, 4 + length);
                     try { Handle(pair.Key, (Frame)frame[0], new BinaryReader(new MemoryStream(frame, 1, frame.Length - 1)), frame.Skip(1).ToArray()); }
                     catch (Exception ex) { World.Report("[Exception] network: " + ex); }
                 }

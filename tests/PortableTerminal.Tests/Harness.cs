@@ -46,7 +46,7 @@ namespace PortableTerminal.Tests
         internal static bool Saw(string text) => Reports.Any(l => l.Contains(text));
         internal static void Press(string action, float seconds) { Controls.Press(action); World.Run(seconds); Controls.Release(action); World.Step(); }
         internal static void Tap() => Press(Controls.Interact, .1f);
-        internal static void Click() => Press(Controls.Activate, Time.deltaTime);
+        internal static void Click() => Press(Controls.Activate, World.Step60);
         internal static void LookAt(Vector3 point) => Me.gameplayCamera.transform.LookAt(point);
         internal static void LookLevel() => Me.gameplayCamera.transform.localRotation = Quaternion.identity;
         internal static GrabbableObject Buy() { var item = Session.Buy(LethalLib.Modules.Items.shopItems[0].item); World.Step(); return item; }
