@@ -123,8 +123,6 @@ namespace UnityEngine
         Transform up; internal readonly List<Transform> children = new List<Transform>();
         public Transform parent { get => up; set => SetParent(value, true); }
         public Transform root => up ? up.root : this;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public void SetParent(Transform parent, bool worldPositionStays = true)
         {
@@ -147,11 +145,9 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint(p);
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 TransformDirection(Vector3 v) => rotation * v;
         public Vector3 forward => rotation * Vector3.forward;
         public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
         public void LookAt(Transform target) => LookAt(target.position);
-        public Transform Find(string name) => children.FirstOrDefault(c => c.name == name);
     }
     public sealed class RectTransform : Transform
     {

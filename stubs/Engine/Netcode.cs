@@ -226,7 +226,5 @@ namespace Unity.Netcode
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
         public ulong NetworkObjectId => NetworkObject ? NetworkObject.NetworkObjectId : 0;
         public bool IsOwner => NetworkObject && NetworkObject.IsOwner;
-        public bool IsServer => NetworkManager.Singleton && NetworkManager.Singleton.IsServer;
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
     }
 }

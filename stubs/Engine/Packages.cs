@@ -9,7 +9,6 @@ namespace UnityEngine.Events
     {
         readonly List<Action<T>> listeners = new List<Action<T>>();
         public void AddListener(Action<T> call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke(T arg) { foreach (var l in listeners.ToArray()) l(arg); }
     }
 }

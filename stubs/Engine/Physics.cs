@@ -58,7 +58,6 @@ namespace UnityEngine
         /// <summary>The fixed layer table of this stand-in.</summary>
         static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "Player", "Water", "UI", "Props", "Room", "InteractableObject", "Colliders", "Railing", "Triggers" };
         public static int NameToLayer(string name) => Array.IndexOf(Names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
         public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (mask, l) => mask | 1 << l);
     }
     public static class Physics
@@ -74,7 +73,6 @@ namespace UnityEngine
             }
             return hit.collider;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Raycast(origin, direction, out _, maxDistance, layerMask);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hit, int layerMask, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal) =>
             Raycast(start, end - start, out hit, Vector3.Distance(start, end), layerMask, query);
         /// <summary>Transforms are read directly, so there is nothing to push.</summary>

@@ -87,7 +87,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => values[name] = value;
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) ? (Color)v : default;
         public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? (Texture)v : null;
     }
     public enum TextureFormat { RGBA32 = 4 }
