@@ -51,7 +51,7 @@ namespace GameNetcodeStuff
             if (!Physics.Raycast(interactRay.origin, interactRay.direction, out var hit, grabDistance, Reach, QueryTriggerInteraction.Ignore)) return;
             var item = hit.collider.GetComponentInParent<GrabbableObject>(); int slot = FirstEmptyItemSlot(item);
             if (!item || !item.grabbable || item.isHeld || slot < 0) return;
-            GameSync.Grab(this, item, slot); GameSync.Send(GameSync.Verb.Grab, w => { w.Write(actualClientId); w.Write(item.NetworkObjectId); w.Write(slot); });
+            GameSync.Grab(this, item, slot); GameSync.Send(GameSync.Verb.Grab, GameSync.GrabBody(this, item, slot));
         }
         /// <summary>Drops the held item from the hand; it falls to the floor.</summary>
         public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true)
@@ -236,7 +236,10 @@ internal static class GameSync
         item.transform.SetParent(inShip ? Round.elevatorTransform : Round.propsContainer, true); item.transform.position = at;
         item.EnablePhysics(true); item.FallToGround();
     }
-    internal static void Pose(PlayerControllerB p) => Send(Verb.Pose, w => { w.Write(p.actualClientId); Write(w, p.transform.position); w.Write(p.transform.eulerAngles.y); w.Write(p.gameplayCamera.transform.localEulerAngles.x); });
+    static System.Action<BinaryWriter> SlotBody(int slot, ulong client, bool controlled) => w => { w.Write(slot); w.Write(client); w.Write(controlled); };
+    static System.Action<BinaryWriter> PoseBody(PlayerControllerB p) => w => { w.Write(p.actualClientId); Write(w, p.transform.position); w.Write(p.transform.eulerAngles.y); w.Write(p.gameplayCamera.transform.localEulerAngles.x); };
+    internal static System.Action<BinaryWriter> GrabBody(PlayerControllerB p, GrabbableObject item, int slot) => w => { w.Write(p.actualClientId); w.Write(item.NetworkObjectId); w.Write(slot); };
+    internal static void Pose(PlayerControllerB p) => Send(Verb.Pose, PoseBody(p));
     internal static void Leaving(bool leaving) { Round.shipIsLeaving = leaving; Send(Verb.Leaving, w => w.Write(leaving)); }
     /// <summary>Host: tells a new client the game as it stands, then gives it the first free slot.</summary>
     internal static void Joined(ulong client)
@@ -245,21 +248,21 @@ internal static class GameSync
         if (client != NetworkManager.ServerClientId)
         {
             var players = Round.allPlayerScripts;
-            for (int i = 0; i < players.Length; i++) if (players[i].isPlayerControlled) { int slot = i; SendTo(client, Verb.Slot, w => { w.Write(slot); w.Write(players[slot].actualClientId); w.Write(true); }); }
-            foreach (var p in players.Where(p => p.isPlayerControlled)) SendTo(client, Verb.Pose, w => { w.Write(p.actualClientId); Write(w, p.transform.position); w.Write(p.transform.eulerAngles.y); w.Write(0f); });
-            foreach (var p in players) for (int i = 0; i < p.ItemSlots.Length; i++) if (p.ItemSlots[i]) { int slot = i; SendTo(client, Verb.Grab, w => { w.Write(p.actualClientId); w.Write(p.ItemSlots[slot].NetworkObjectId); w.Write(slot); }); }
+            for (int i = 0; i < players.Length; i++) if (players[i].isPlayerControlled) SendTo(client, Verb.Slot, SlotBody(i, players[i].actualClientId, true));
+            foreach (var p in players.Where(p => p.isPlayerControlled)) SendTo(client, Verb.Pose, PoseBody(p));
+            foreach (var p in players) for (int i = 0; i < p.ItemSlots.Length; i++) if (p.ItemSlots[i]) SendTo(client, Verb.Grab, GrabBody(p, p.ItemSlots[i], i));
             var terminal = Object.FindObjectOfType<Terminal>();
             SendTo(client, Verb.InUse, w => w.Write(terminal && terminal.terminalInUse)); SendTo(client, Verb.Leaving, w => w.Write(Round.shipIsLeaving));
         }
         int free = System.Array.FindIndex(Round.allPlayerScripts, p => !p.isPlayerControlled);
         if (free < 0) return;
-        Slot(free, client, true); Send(Verb.Slot, w => { w.Write(free); w.Write(client); w.Write(true); });
+        Slot(free, client, true); Send(Verb.Slot, SlotBody(free, client, true));
     }
     internal static void Left(ulong client)
     {
         int slot = System.Array.FindIndex(Round ? Round.allPlayerScripts : new PlayerControllerB[0], p => p.isPlayerControlled && p.actualClientId == client);
         if (slot < 0) return;
-        Slot(slot, client, false); Send(Verb.Slot, w => { w.Write(slot); w.Write(client); w.Write(false); });
+        Slot(slot, client, false); Send(Verb.Slot, SlotBody(slot, client, false));
     }
     internal static void Ended() { if (Round) for (int i = 0; i < Round.allPlayerScripts.Length; i++) Slot(i, 0, false); }
     static void Slot(int slot, ulong client, bool controlled)
