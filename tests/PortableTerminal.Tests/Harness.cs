@@ -86,10 +86,16 @@ namespace PortableTerminal.Tests
         }
         internal void Send(params string[] commands) { foreach (var c in commands) process.StandardInput.WriteLine(c); process.StandardInput.Flush(); }
         internal bool Saw(string text) { lock (lines) return lines.Any(l => l.Contains(text)); }
-        internal void WaitFor(string text, double seconds)
+        /// <summary>Waits for a line holding the text; a command given is sent again about once a second meanwhile.</summary>
+        internal void WaitFor(string text, double seconds, string resend = null)
         {
-            var clock = Stopwatch.StartNew();
-            while (!Saw(text)) { Assert.True(clock.Elapsed.TotalSeconds < seconds, $"no '{text}' in:\n{string.Join("\n", lines)}"); Thread.Sleep(20); }
+            var clock = Stopwatch.StartNew(); double next = 0;
+            while (!Saw(text))
+            {
+                lock (lines) Assert.True(clock.Elapsed.TotalSeconds < seconds, $"no '{text}' in:\n{string.Join("\n", lines)}");
+                if (resend != null && clock.Elapsed.TotalSeconds >= next) { Send(resend); next = clock.Elapsed.TotalSeconds + 1; }
+                Thread.Sleep(20);
+            }
         }
         public void Dispose() { try { process.StandardInput.Close(); if (!process.WaitForExit(5000)) process.Kill(); } catch (InvalidOperationException) { } }
     }

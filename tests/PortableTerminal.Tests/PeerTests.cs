@@ -51,15 +51,17 @@ namespace PortableTerminal.Tests
         public void TwoExamplesBuyDeployUseAndQuitFromTheClient()
         {
             int port = FreePort();
-            using var host = new Peer("host", port); host.Send("buy");
-            using var client = new Peer("client", port); client.WaitFor("Connected as client.", 30);
-            client.Send("wait 1", "move -3 -1.5", "tilt 70", "wait 0.3", "press", "wait 0.1", "release", "wait 0.3", "tilt 10", "move -3 -2", "click", "wait 0.5",
-                "press", "wait 0.2", "release", "wait 0.5", "show", "quit", "wait 0.5");
-            client.WaitFor("[Show] lease: client 1 on device 1", 30);
-            Assert.True(client.Saw("[Sound] Portable terminal open at (-3.00, 1.68, -0.55)")); Assert.True(client.Saw("Portable terminal 1: session opened."));
-            Assert.True(client.Saw("[Show] device 1: standing at (-3.00, 0.08, -0.55)")); Assert.True(host.Saw("Portable terminal 1: deployed."));
+            using var host = new Peer("host", port); host.Send("buy"); host.WaitFor("[Example] bought", 30);
+            // The host sends a new client the spawned device before its player slot, so a shown player means the device is there.
+            using var client = new Peer("client", port); client.WaitFor("[Show] player client 1 at", 30, "show");
+            client.Send("move -3 -1.5", "tilt 70", "wait 0.3", "press", "wait 0.1", "release", "wait 0.3", "tilt 10", "move -3 -2", "click");
+            client.WaitFor("[Sound] Portable terminal open at", 10);
+            client.Send("press", "wait 0.2", "release"); client.WaitFor("Portable terminal 1: session opened.", 10);
+            client.Send("show", "quit"); client.WaitFor("[Show] lease: client 1 on device 1", 10);
+            Assert.True(client.Saw("[Sound] Portable terminal open at (-3.00, 1.68, -0.55)")); Assert.True(client.Saw("[Show] device 1: standing at (-3.00, 0.08, -0.55)"));
+            Assert.True(host.Saw("Portable terminal 1: deployed."));
             client.WaitFor("Portable terminal session closed.", 10);
-            host.Send("show"); host.WaitFor("[Show] lease: none", 10);
+            host.WaitFor("[Show] lease: none", 10, "show");
         }
     }
 }
