@@ -148,8 +148,8 @@ public sealed class Plugin : BaseUnityPlugin
   if(action==Request.Use){var device=ShipTerminal;if(!marker.Deployed||!device||device.terminalInUse||lease.Owner!=null||Bridge.ShipTriggerBusy(device))return;if(lease.Acquire(sender,id,Time.unscaledTime))BroadcastLease();}
  }
  IEnumerator AutoPickup(ulong id,uint revision){
-  float timeout=Time.unscaledTime+2f;
-  while(Find(id) is not {Deployed:false}marker||marker.Revision<revision){if(Time.unscaledTime>timeout)yield break;yield return null;}
+  float timeout=Time.unscaledTime+2f;PortableMarker marker;
+  while((marker=Find(id)) is not {Deployed:false}||marker.Revision<revision){if(Time.unscaledTime>timeout)yield break;yield return null;}
   yield return null;var player=Local;if(!player||player.isPlayerDead||EmptySlot(player,marker.GetComponent<GrabbableObject>())<0)yield break;
   var cameraTransform=player.gameplayCamera.transform;var rotation=cameraTransform.rotation;var oldRay=RayField.GetValue(player);
   try{

@@ -653,7 +653,7 @@ namespace PortableTerminal
         {
             Bridge?.Close();
             if (network && network.CustomMessagingManager != null) foreach (var name in new[] { Hello, RequestName, StateName, LeaseName, PickupName, SoundName, SyncedName }) network.CustomMessagingManager.UnregisterNamedMessageHandler(name);
-            network = null; lease.Clear(); synced = false; nextHello = nextHostScan = nextHeartbeat = 0; releasedToken = 0; LeaseDevice = LeaseOwner = null; LeaseToken = 0; States.Clear(); pendingDeployment.Clear(); requests.Clear(); gesture.Cancel(); hoverDevice = null; sequence = 0; StopAllCoroutines();
+            network = null; lease.Clear(); synced = false; nextHello = nextHostScan = nextHeartbeat = 0; releasedToken = 0; LeaseDevice = LeaseOwner = null; LeaseToken = 0; States.Clear(); pendingDeployment.Clear(); requests.Clear(); gesture.Cancel(); hoverDevice = null; sequence = 0; runner.StopAllCoroutines();
         }
 
 

@@ -178,9 +178,9 @@ namespace PortableTerminal
                 // with an unrotated, unscaled propsContainer at (2, 0, 0) gives Anchor (8, 0, 5).
                 // Rotation is used as local Euler angles in both cases.
                 if (!state.InShip) Anchor = transform.parent.InverseTransformPoint(Anchor);
-                grabbable.parentObject = null;
-                // When folding in a player's hand the item is not moved to the anchor; in every
-                // other case it snaps to the stored pose.
+                // When folding in a player's hand the item keeps its hand and is not moved to the
+                // anchor; in every other case it drops the hand and snaps to the stored pose.
+                if (!grabbable.isHeld) grabbable.parentObject = null;
                 if (Deployed || !grabbable.isHeld) { transform.localPosition = Anchor; transform.localEulerAngles = Rotation; }
                 grabbable.isInElevator = grabbable.isInShipRoom = state.InShip;
                 // A standing terminal cannot be grabbed by players or enemies, and its physics is

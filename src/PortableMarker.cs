@@ -35,7 +35,7 @@ public sealed class PortableMarker : MonoBehaviour
         Anchor = new Vector3(state.X, state.Y, state.Z);
         Rotation = new Vector3(state.Pitch, state.Yaw, state.Roll);
         if (!state.InShip) Anchor = transform.parent.InverseTransformPoint(Anchor);
-        item.parentObject = null;
+        if (!item.isHeld) item.parentObject = null;
         if (Deployed || !item.isHeld)
         {
             transform.localPosition = Anchor;

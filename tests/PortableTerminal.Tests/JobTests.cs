@@ -133,6 +133,10 @@ namespace PortableTerminal.Tests
             var expected = Quaternion.Euler(0, 130, 0) * Quaternion.Euler(90, 0, 0);
             Near(expected * Vector3.forward, item.transform.forward); Near(expected * Vector3.up, item.transform.rotation * Vector3.up);
             Near(Me.localItemHolder.position, item.transform.TransformPoint(new Vector3(0, .12f, -.43f)));
+            // A standing device whose grab arrives before its fold state is applied stays in the hand.
+            var marker = Deploy(); var held = marker.GetComponent<GrabbableObject>(); held.isHeld = true; held.playerHeldBy = Me; held.parentObject = Me.localItemHolder;
+            Plugin.Instance.States[held.NetworkObjectId] = new DeviceState { Id = held.NetworkObjectId, Revision = marker.Revision + 1, X = 9, Z = 9 }; World.Step();
+            Near(Me.localItemHolder.position, held.transform.TransformPoint(new Vector3(0, .12f, -.43f)));
         }
 
         [Fact]
