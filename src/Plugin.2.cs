@@ -44,7 +44,7 @@ public sealed class Plugin : BaseUnityPlugin
    messages.RegisterNamedMessageHandler(Hello,ReceiveHello); messages.RegisterNamedMessageHandler(RequestName,ReceiveRequest); messages.RegisterNamedMessageHandler(StateName,ReceiveState); messages.RegisterNamedMessageHandler(LeaseName,ReceiveLease); messages.RegisterNamedMessageHandler(PickupName,ReceivePickup); nextHello=nextHostScan=0;
   }
   if(Server&&Time.unscaledTime>=nextHostScan){nextHostScan=Time.unscaledTime+.15f;HostTick();}
-  else if(!Server&&Time.unscaledTime>=nextHello){nextHello=Time.unscaledTime+2;using var w=new FastBufferWriter(1,Allocator.Temp);byte v=1;w.WriteValueSafe(ref v);Send(Hello,0,w);}
+  else if(!Server&&Time.unscaledTime>=nextHello){nextHello=Time.unscaledTime+2;using var w=new FastBufferWriter(1,Allocator.Temp);byte version=1;w.WriteValueSafe(ref version);Send(Hello,NetworkManager.ServerClientId,w);}
   foreach(var state in States.Values.ToArray()){var marker=Find(state.Id);if(marker&&marker.Revision!=state.Revision)marker.Apply(state);}
   Bridge.Tick();
   if(LeaseOwner==network.LocalClientId){if(Time.unscaledTime>=nextHeartbeat){nextHeartbeat=Time.unscaledTime+1;Submit(Request.Ping,LeaseDevice!.Value,LeaseToken);}}
@@ -59,14 +59,14 @@ public sealed class Plugin : BaseUnityPlugin
  void HostTick(){
   if(!StartOfRound.Instance)return;
   foreach(var marker in Devices().ToArray()){
-   var grab=marker.GetComponent<GrabbableObject>(); var network=marker.GetComponent<NetworkObject>();
-   if(!States.ContainsKey(network.NetworkObjectId)){var state=MakeState(marker,false,marker.transform.position,marker.transform.eulerAngles);States[network.NetworkObjectId]=state;marker.Apply(state);}
+   var grab=marker.GetComponent<GrabbableObject>(); var networkObject=marker.GetComponent<NetworkObject>();
+   if(!States.ContainsKey(networkObject.NetworkObjectId)){var state=MakeState(marker,false,marker.transform.position,marker.transform.eulerAngles);States[networkObject.NetworkObjectId]=state;marker.Apply(state);}
    if(marker.RestoreDeployed&&!grab.isHeld&&Time.unscaledTime>marker.Created+.75f){marker.RestoreDeployed=false;Change(marker,true,marker.transform.position,marker.transform.eulerAngles,false);}
   }
   foreach(var pending in pendingDeployment.ToArray()){
    var marker=Find(pending.Key);var player=Player(pending.Value.player);if(!marker||!player||player.isPlayerDead||Time.unscaledTime>pending.Value.expires){pendingDeployment.Remove(pending.Key);continue;}
    if(marker.GetComponent<GrabbableObject>().isHeld||InventoryContains(player,pending.Key))continue;
-   var position=FloorPoint(player,1.45f);Change(marker,true,position,new Vector3(0,player.transform.eulerAngles.y,0),true);pendingDeployment.Remove(pending.Key);
+   Change(marker,true,FloorPoint(player,1.45f),new Vector3(0,player.transform.eulerAngles.y,0),true);pendingDeployment.Remove(pending.Key);
   }
   foreach(var id in States.Keys.ToArray())if(!Find(id))States.Remove(id);
   if(lease.Owner!=null){var player=Player(lease.Owner.Value);var marker=Find(lease.Device!.Value);if(!player||player.isPlayerDead||!marker||!marker.Deployed||Vector3.Distance(player.transform.position,marker.transform.position)>4||lease.Expired(Time.unscaledTime))EndLease();}
@@ -79,9 +79,9 @@ public sealed class Plugin : BaseUnityPlugin
   return player.transform.position+player.transform.forward*.65f+Vector3.up*.08f;
  }
  DeviceState MakeState(PortableMarker marker,bool deployed,Vector3 world,Vector3 rotation){
-  StartOfRound ship=StartOfRound.Instance;var bounds=ship.shipInnerRoomBounds.bounds.Contains(world);
-  var local=bounds?ship.elevatorTransform.InverseTransformPoint(world):world;if(bounds)rotation-=ship.elevatorTransform.eulerAngles;
-  return new DeviceState{Id=marker.GetComponent<NetworkObject>().NetworkObjectId,Revision=marker.Revision+1,Deployed=deployed,InShip=bounds,X=local.x,Y=local.y,Z=local.z,Pitch=rotation.x,Yaw=rotation.y,Roll=rotation.z};
+  StartOfRound round=StartOfRound.Instance;var inShip=round.shipInnerRoomBounds.bounds.Contains(world);
+  var local=inShip?round.elevatorTransform.InverseTransformPoint(world):world;if(inShip)rotation-=round.elevatorTransform.eulerAngles;
+  return new DeviceState{Id=marker.GetComponent<NetworkObject>().NetworkObjectId,Revision=marker.Revision+1,Deployed=deployed,InShip=inShip,X=local.x,Y=local.y,Z=local.z,Pitch=rotation.x,Yaw=rotation.y,Roll=rotation.z};
  }
  void Change(PortableMarker marker,bool deployed,Vector3 position,Vector3 rotation,bool audible=true){
   bool plays=TransitionSound.ShouldPlay(marker.Deployed,deployed,audible);
@@ -105,7 +105,7 @@ public sealed class Plugin : BaseUnityPlugin
  }
  internal void DeployHeld(GrabbableObject grab){
   var player=Local;if(!network||!player||!player.IsOwner||player.isPlayerDead||!grab.isHeld||!InventoryContains(player,grab.NetworkObjectId)||player.inTerminalMenu)return;
-  var id=grab.NetworkObjectId;Submit(Request.Deploy,id);player.DiscardHeldObject(false,null,default,true);
+  Submit(Request.Deploy,grab.NetworkObjectId);player.DiscardHeldObject(false,null,default,true);
  }
  void InputTick(){
   hoverDevice=null;holding=false;var player=Local;if(!player||player.isPlayerDead||!player.isPlayerControlled||player.inTerminalMenu||player.isTypingChat||player.quickMenuManager.isMenuOpen){gesture.Cancel();return;}
@@ -145,7 +145,7 @@ public sealed class Plugin : BaseUnityPlugin
   if(action==Request.Pack){if(!marker.Deployed||LeaseDevice==id||EmptySlot(player,grab)<0)return;Change(marker,false,FloorPoint(player,.7f),new Vector3(0,player.transform.eulerAngles.y,0));
    if(sender==network.LocalClientId){StartCoroutine(AutoPickup(id,marker.Revision));return;}
    using var writer=new FastBufferWriter(12,Allocator.Temp);writer.WriteValueSafe(ref id);writer.WriteValueSafe(ref marker.Revision);Send(PickupName,sender,writer);return;}
-  if(action==Request.Use){var device=ShipTerminal;if(!marker.Deployed||!device||device.terminalInUse||lease.Owner!=null||Bridge.ShipTriggerBusy(device))return;if(lease.Acquire(sender,id,Time.unscaledTime))BroadcastLease();}
+  if(action==Request.Use){var ship=ShipTerminal;if(!marker.Deployed||!ship||ship.terminalInUse||lease.Owner!=null||Bridge.ShipTriggerBusy(ship))return;if(lease.Acquire(sender,id,Time.unscaledTime))BroadcastLease();}
  }
  IEnumerator AutoPickup(ulong id,uint revision){
   float timeout=Time.unscaledTime+2f;PortableMarker marker;
@@ -162,7 +162,7 @@ public sealed class Plugin : BaseUnityPlugin
   reader.ReadValueSafe(out ulong id);reader.ReadValueSafe(out uint revision);StartCoroutine(AutoPickup(id,revision));
  }
  void SendState(ulong client,DeviceState state){byte[] b=state.Encode();using var w=new FastBufferWriter(b.Length,Allocator.Temp);w.WriteBytesSafe(b,b.Length);Send(StateName,client,w);}
- void ReceiveState(ulong sender,FastBufferReader reader){if(Server||sender!=NetworkManager.ServerClientId||reader.Length-reader.Position!=38||!reader.TryBeginRead(38))return;var b=new byte[38];reader.ReadBytesSafe(ref b,b.Length);if(DeviceState.Decode(b,out var state))States[state.Id]=state;}
+ void ReceiveState(ulong sender,FastBufferReader reader){if(Server||sender!=NetworkManager.ServerClientId||reader.Length-reader.Position!=DeviceState.Size||!reader.TryBeginRead(DeviceState.Size))return;var b=new byte[DeviceState.Size];reader.ReadBytesSafe(ref b,b.Length);if(DeviceState.Decode(b,out var state))States[state.Id]=state;}
  void ReceiveHello(ulong sender,FastBufferReader reader){if(!Server||!network.ConnectedClients.ContainsKey(sender)||!reader.TryBeginRead(1))return;reader.ReadValueSafe(out byte value);if(value!=1)return;foreach(var state in States.Values)SendState(sender,state);SendLease(sender);}
  void EndLease(){lease.Clear();BroadcastLease();var terminal=ShipTerminal;if(!terminal)return;try{AccessTools.Method(typeof(Terminal),"SetTerminalInUseServerRpc").Invoke(terminal,new object[]{false});}catch(System.Exception ex){Error("Clearing shared terminal busy state",ex);}}
  void BroadcastLease(){ApplyLease(lease.Owner,lease.Device,lease.Token);foreach(var client in network.ConnectedClientsIds)if(client!=network.LocalClientId)SendLease(client);}

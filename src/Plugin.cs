@@ -135,9 +135,8 @@ namespace PortableTerminal
             {
                 nextHello = Time.unscaledTime + 2;
                 using var writer = new FastBufferWriter(1, Allocator.Temp);
-                // The payload is the protocol byte that ReceiveHello requires to be 1; target 0 is
-                // the server's client id.
-                byte one = 1; writer.WriteValueSafe(one); Send(Hello, 0, writer);
+                // The payload is the protocol byte that ReceiveHello requires to be 1.
+                byte version = 1; writer.WriteValueSafe(version); Send(Hello, NetworkManager.ServerClientId, writer);
             }
             Guard("Applying device state", ApplyStates);
             Guard("Terminal session update", Bridge.Tick);
@@ -203,13 +202,13 @@ namespace PortableTerminal
             var round = StartOfRound.Instance; if (!round) return;
             foreach (var marker in Devices().ToArray())
             {
-                var grab = marker.GetComponent<GrabbableObject>(); var network = marker.GetComponent<NetworkObject>();
+                var grab = marker.GetComponent<GrabbableObject>(); var networkObject = marker.GetComponent<NetworkObject>();
                 // The first time the host sees a device, it records it as packed at its current
                 // pose, one revision above the marker's.
-                if (!States.ContainsKey(network.NetworkObjectId))
+                if (!States.ContainsKey(networkObject.NetworkObjectId))
                 {
                     var state = MakeState(marker, false, marker.transform.position, marker.transform.eulerAngles);
-                    States[network.NetworkObjectId] = state; marker.Apply(state);
+                    States[networkObject.NetworkObjectId] = state; marker.Apply(state);
                 }
                 // A device flagged to come back deployed waits until it is not held and 0.75 s
                 // have passed since Created. RestoreYaw is relative to the ship, so it is added to
@@ -232,8 +231,7 @@ namespace PortableTerminal
                 if (marker.GetComponent<GrabbableObject>().isHeld || InventoryContains(player, pending.Key)) continue;
                 // Places it on the floor 1.45 units in front of the player, facing the player's
                 // yaw.
-                var position = FloorPoint(player, 1.45f);
-                Change(marker, true, position, new Vector3(0, player.transform.eulerAngles.y, 0));
+                Change(marker, true, FloorPoint(player, 1.45f), new Vector3(0, player.transform.eulerAngles.y, 0));
                 pendingDeployment.Remove(pending.Key);
             }
             // Forget states of objects that no longer exist, so a later hello is not answered with
@@ -339,7 +337,7 @@ namespace PortableTerminal
             var player = Local;
             if (!network || !player || !player.IsOwner || player.isPlayerDead || !grab.isHeld || !InventoryContains(player, grab.NetworkObjectId) || player.inTerminalMenu) return;
             if (!StartOfRound.Instance || StartOfRound.Instance.shipIsLeaving) { HUDManager.Instance.DisplayTip("Cannot deploy", "The terminal cannot be deployed while the ship is leaving."); return; }
-            ulong id = grab.NetworkObjectId; Submit(Request.Deploy, id); player.DiscardHeldObject(false);
+            Submit(Request.Deploy, grab.NetworkObjectId); player.DiscardHeldObject(false);
         }
 
         /// <summary>
@@ -440,7 +438,7 @@ namespace PortableTerminal
             using var writer = new FastBufferWriter(17, Allocator.Temp);
             byte value = (byte)action;
             writer.WriteValueSafe(value); writer.WriteValueSafe(id); writer.WriteValueSafe(seq); writer.WriteValueSafe(token);
-            Send(RequestName, 0, writer);
+            Send(RequestName, NetworkManager.ServerClientId, writer);
         }
 
         void ReceiveRequest(ulong sender, FastBufferReader reader)
@@ -560,7 +558,7 @@ namespace PortableTerminal
         }
 
         /// <summary>
-        /// Sends the encoded bytes unchanged; ReceiveState accepts only exactly 38.
+        /// Sends the encoded bytes unchanged; ReceiveState accepts only exactly DeviceState.Size.
         /// </summary>
         void SendState(ulong client, DeviceState state)
         {
@@ -570,11 +568,11 @@ namespace PortableTerminal
 
         void ReceiveState(ulong sender, FastBufferReader reader)
         {
-            // Anything other than exactly 38 unread bytes from the host is dropped, and Decode can
-            // still reject the content.
-            if (Server || sender != NetworkManager.ServerClientId || reader.Length - reader.Position != 38 ||
-                !reader.TryBeginRead(38)) return;
-            var bytes = new byte[38]; reader.ReadBytesSafe(ref bytes, bytes.Length);
+            // Anything other than exactly DeviceState.Size unread bytes from the host is dropped,
+            // and Decode can still reject the content.
+            if (Server || sender != NetworkManager.ServerClientId || reader.Length - reader.Position != DeviceState.Size ||
+                !reader.TryBeginRead(DeviceState.Size)) return;
+            var bytes = new byte[DeviceState.Size]; reader.ReadBytesSafe(ref bytes, bytes.Length);
             if (DeviceState.Decode(bytes, out var state)) States[state.Id] = state;
         }
 
