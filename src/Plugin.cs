@@ -359,7 +359,7 @@ namespace PortableTerminal
                 LayerMask.GetMask("InteractableObject", "Props", "Room", "Colliders"), QueryTriggerInteraction.Collide))
                 hovered = hit.collider.GetComponentInParent<PortableMarker>();
             // A packed device counts as nothing hovered.
-            ulong? device = hovered && hovered.Deployed ? hovered.GetComponent<NetworkObject>().NetworkObjectId : (ulong?)null;
+            ulong? device = hovered && hovered.Deployed ? hovered.GetComponent<NetworkObject>().NetworkObjectId : null;
             hoverDevice = device;
             // holdStarted and holding only drive the progress bar; the gesture is given its own
             // time and button states.
@@ -629,7 +629,7 @@ namespace PortableTerminal
             reader.ReadValueSafe(out bool held); reader.ReadValueSafe(out ulong owner); reader.ReadValueSafe(out ulong device); reader.ReadValueSafe(out uint token);
             // The flag, not a zero id, decides whether a lease exists, since 0 is the host's own
             // client id.
-            ApplyLease(held ? owner : (ulong?)null, held ? device : (ulong?)null, token);
+            ApplyLease(held ? owner : null, held ? device : null, token);
         }
 
         void ApplyLease(ulong? owner, ulong? device, uint token)

@@ -48,8 +48,7 @@ namespace PortableTerminal
             prefab.AddComponent<AudioSource>().playOnAwake = false;
             // The marker must exist before PortableModel.Build, which writes the model, collider,
             // trigger and anchor references into it.
-            prefab.AddComponent<PortableMarker>();
-            var marker = prefab.GetComponent<PortableMarker>();
+            var marker = prefab.AddComponent<PortableMarker>();
             // Build returns the merged briefcase renderer for the body material, used below as the
             // prop's main renderer.
             var inventoryRenderer = PortableModel.Build(prefab.transform, marker);
@@ -68,7 +67,7 @@ namespace PortableTerminal
             Definition.syncGrabFunction = true; Definition.syncDiscardFunction = true;
             Definition.throwAnim = Definition.pocketAnim = Definition.useAnim = Definition.grabAnim = "";
             Definition.grabAnimationTime = 0f; Definition.toolTips = new[] { "Deploy terminal: [LMB]" };
-            Definition.spawnPositionTypes = new System.Collections.Generic.List<ItemGroup>();
+            Definition.spawnPositionTypes = new List<ItemGroup>();
             Definition.meshVariants = Array.Empty<Mesh>(); Definition.materialVariants = Array.Empty<Material>();
             Definition.clinkAudios = Array.Empty<AudioClip>();
             Definition.positionOffset = new Vector3(0.05f, -0.03f, -0.05f); Definition.rotationOffset = new Vector3(0f, 0f, -90f);

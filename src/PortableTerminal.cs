@@ -777,7 +777,7 @@ namespace PortableTerminal
                 marker.RestoreDeployed = (saveData & 1) == 1;
                 // The yaw is reduced modulo 360. Without bit 1 it is null rather than 0, so a
                 // stored yaw of zero can be told apart from no yaw at all.
-                marker.RestoreYaw = (saveData & 2) == 2 ? (float?)((saveData >> 2) % 360) : null;
+                marker.RestoreYaw = (saveData & 2) == 2 ? (saveData >> 2) % 360 : null;
             }
         }
     }
