@@ -7,7 +7,6 @@
  * and pose, and LateUpdate reasserts that posture every frame from Anchor and Rotation.
  */
 using System;
-using System.IO;
 using System.Reflection;
 using System.Collections.Generic;
 using UnityEngine;

@@ -11,12 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
-using BepInEx;
-using BepInEx.Logging;
-using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace PortableTerminal

@@ -1,6 +1,3 @@
-using System.IO;
-using UnityEngine;
-
 namespace PortableTerminal;
 
 internal static class TransitionSound
