@@ -9,10 +9,10 @@ namespace PortableTerminal {
         internal static void Build(Transform parent, Material sides) {
             using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream("PortableTerminal.keyboard.png")) {
                 var data = new byte[stream.Length];
-                for (int read = 0; read < data.Length;) {
-                    int n = stream.Read(data, read, data.Length - read);
-                    if (n == 0) throw new InvalidOperationException("Incomplete keyboard resource.");
-                    read += n;
+                for (int offset = 0; offset < data.Length;) {
+                    int read = stream.Read(data, offset, data.Length - offset);
+                    if (read == 0) throw new InvalidOperationException("Incomplete keyboard resource.");
+                    offset += read;
                 }
                 var atlas = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 if (!ImageConversion.LoadImage(atlas, data)) throw new InvalidOperationException("Could not load keyboard texture.");
@@ -62,18 +62,18 @@ namespace PortableTerminal {
                 }
                 void Row(float y0, float y1, float[] edges) {
                     for (int i = 0; i < edges.Length; i += 2) {
-                        float x = edges[i], x1 = edges[i + 1];
+                        float x0 = edges[i], x1 = edges[i + 1];
                         // Collider-free raised block under each key top.
                         var raised = GameObject.CreatePrimitive(PrimitiveType.Cube);
                         raised.name = "Ship-style raised key";
                         raised.transform.SetParent(parent, false);
-                        raised.transform.localPosition = Point((x + x1) * .5f, (y0 + y1) * .5f, .852f);
-                        raised.transform.localScale = new Vector3((x1 - x) / width * .5f, .008f, (y1 - y0) / height * depth);
+                        raised.transform.localPosition = Point((x0 + x1) * .5f, (y0 + y1) * .5f, .852f);
+                        raised.transform.localScale = new Vector3((x1 - x0) / width * .5f, .008f, (y1 - y0) / height * depth);
                         raised.layer = LayerMask.NameToLayer("Props");
                         var collider = raised.GetComponent<Collider>(); collider.enabled = false; UnityEngine.Object.Destroy(collider);
                         raised.GetComponent<MeshRenderer>().sharedMaterial = sides;
                         // Textured key top just above the block.
-                        Quad(x, y0, x1, y1, .8561f);
+                        Quad(x0, y0, x1, y1, .8561f);
                     }
                 }
             }

@@ -237,8 +237,8 @@ namespace PortableTerminal
             foreach (var id in States.Keys.ToArray()) if (!Find(id)) States.Remove(id);
             if (lease.Owner != null)
             {
-                var player = Player(lease.Owner.Value); var device = Find(lease.Device.Value);
-                if (!player || player.isPlayerDead || !device || !device.Deployed || Vector3.Distance(player.transform.position, device.transform.position) > 4f || lease.Expired(Time.unscaledTime)) EndLease();
+                var player = Player(lease.Owner.Value); var marker = Find(lease.Device.Value);
+                if (!player || player.isPlayerDead || !marker || !marker.Deployed || Vector3.Distance(player.transform.position, marker.transform.position) > 4f || lease.Expired(Time.unscaledTime)) EndLease();
             }
         }
 

@@ -32,7 +32,7 @@ internal static class PortableItem
         prefab.AddComponent<AudioSource>().playOnAwake = false;
 
         var marker = prefab.AddComponent<PortableMarker>();
-        var mesh = PortableModel.Build(prefab.transform, marker);
+        var inventoryRenderer = PortableModel.Build(prefab.transform, marker);
 
         Definition = ScriptableObject.CreateInstance<Item>();
         Definition.name = "RocketPortableItem";
@@ -68,7 +68,7 @@ internal static class PortableItem
         var prop = prefab.AddComponent<PhysicsProp>();
         prop.itemProperties = Definition;
         prop.grabbable = prop.grabbableToEnemies = true;
-        prop.mainObjectRenderer = mesh;
+        prop.mainObjectRenderer = inventoryRenderer;
         prop.propBody = body;
         prop.propColliders = new Collider[] { grabCollider };
         prop.originalScale = Vector3.one;

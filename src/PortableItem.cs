@@ -200,7 +200,7 @@ namespace PortableTerminal
         {
             if (BodyCollider && BodyCollider.enabled != Deployed) BodyCollider.enabled = Deployed;
             if (InteractionCollider && InteractionCollider.enabled != Deployed) InteractionCollider.enabled = Deployed;
-            if (Deployed) { var pickup = GetComponent<BoxCollider>(); if (pickup && pickup.enabled) pickup.enabled = false; }
+            if (Deployed) { var pickupCollider = GetComponent<BoxCollider>(); if (pickupCollider && pickupCollider.enabled) pickupCollider.enabled = false; }
         }
         /// <summary>
         /// Makes the pickup collider pass through each player's controller and collider. It acts on

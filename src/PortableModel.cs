@@ -20,7 +20,7 @@ internal static class PortableModel
         marker.Folded.transform.SetParent(root, false);
         var folded = marker.Folded.transform;
         folded.localScale = Vector3.one * 2f;
-        var mesh = Box(folded, "Rugged briefcase", new Vector3(0, .065f, 0),
+        var inventoryRenderer = Box(folded, "Rugged briefcase", new Vector3(0, .065f, 0),
             new Vector3(.49f, .13f, .33f), dark);
         Box(folded, "Lid seam", new Vector3(0, .072f, 0), new Vector3(.497f, .009f, .337f), recess);
         foreach (var x in new[] { -.17f, .17f })
@@ -68,21 +68,21 @@ internal static class PortableModel
         Box(deployed, "Antenna", new Vector3(.23f, 1.5f, .16f), new Vector3(.007f, .28f, .007f), metal);
         marker.DeployedModel.SetActive(false);
 
-        var anchored = new GameObject("Terminal standing position");
-        anchored.transform.SetParent(root, false);
-        var stand = root.InverseTransformPoint(marker.Screen.position).x;
-        anchored.transform.localPosition = new Vector3(stand, -.075f, -1.35f);
-        marker.Standing = anchored.transform;
-        var hit = new GameObject("Portable terminal interaction");
-        hit.transform.SetParent(root, false);
-        hit.layer = LayerMask.NameToLayer("InteractableObject");
-        hit.tag = "InteractTrigger";
-        marker.InteractionCollider = hit.AddComponent<BoxCollider>();
+        var standing = new GameObject("Terminal standing position");
+        standing.transform.SetParent(root, false);
+        var screenX = root.InverseTransformPoint(marker.Screen.position).x;
+        standing.transform.localPosition = new Vector3(screenX, -.075f, -1.35f);
+        marker.Standing = standing.transform;
+        var interaction = new GameObject("Portable terminal interaction");
+        interaction.transform.SetParent(root, false);
+        interaction.layer = LayerMask.NameToLayer("InteractableObject");
+        interaction.tag = "InteractTrigger";
+        marker.InteractionCollider = interaction.AddComponent<BoxCollider>();
         marker.InteractionCollider.center = new Vector3(0, 2.03f, 0);
         marker.InteractionCollider.size = new Vector3(1.28f, 1.3f, 0.96f);
         marker.InteractionCollider.enabled = false;
 
-        var trigger = hit.AddComponent<InteractTrigger>();
+        var trigger = interaction.AddComponent<InteractTrigger>();
         marker.Trigger = trigger;
         trigger.hoverTip = "Tap interact to use the terminal. Hold to pick up";
         trigger.disabledHoverTip = "Terminal in use";
@@ -97,15 +97,15 @@ internal static class PortableModel
         trigger.onStopInteract = new InteractEvent();
         trigger.onCancelAnimation = new InteractEvent();
         trigger.holdingInteractEvent = new InteractEventFloat();
-        return mesh;
+        return inventoryRenderer;
 
-        Material Mat(Color c, float metal = 0f)
+        Material Mat(Color c, float metallic = 0f)
         {
             var mat = new Material(shader);
             // HDRP/Lit exposes _BaseColor; HDRP/Unlit uses _UnlitColor.
             var names = new[] { "_BaseColor", "_UnlitColor", "_Color" };
             foreach (var name in names) if (mat.HasProperty(name)) mat.SetColor(name, c);
-            if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", metal);
+            if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", metallic);
             if (mat.HasProperty("_Smoothness")) mat.SetFloat("_Smoothness", 0.25f);
             return mat;
         }
@@ -123,8 +123,8 @@ internal static class PortableModel
         var collider = piece.GetComponent<Collider>();
         collider.enabled = false;
         UnityEngine.Object.Destroy(collider);
-        var rendering = piece.GetComponent<MeshRenderer>();
-        rendering.sharedMaterial = mat;
-        return rendering;
+        var renderer = piece.GetComponent<MeshRenderer>();
+        renderer.sharedMaterial = mat;
+        return renderer;
     }
 }

@@ -292,7 +292,7 @@ namespace PortableTerminal
                 // Pixel x from 0 to width maps to local x from -0.25 to 0.25. Pixel y grows
                 // downward, so y 0 maps to z = -0.055 + depth/2 and y = height maps to -0.055 -
                 // depth/2. The centre pixel lands at x 0, z -0.055.
-                Func<float, float, float, Vector3> screen = delegate(float x, float y, float elevation)
+                Func<float, float, float, Vector3> point = delegate(float x, float y, float elevation)
                 {
                     return new Vector3((x / width - .5f) * .5f, elevation, -.055f + (.5f - y / height) * depth);
                 };
@@ -302,10 +302,10 @@ namespace PortableTerminal
                 Action<float, float, float, float, float> quad = delegate(float x0, float y0, float x1, float y1, float elevation)
                 {
                     int start = vertices.Count;
-                    vertices.Add(screen(x0, y0, elevation));
-                    vertices.Add(screen(x1, y0, elevation));
-                    vertices.Add(screen(x0, y1, elevation));
-                    vertices.Add(screen(x1, y1, elevation));
+                    vertices.Add(point(x0, y0, elevation));
+                    vertices.Add(point(x1, y0, elevation));
+                    vertices.Add(point(x0, y1, elevation));
+                    vertices.Add(point(x1, y1, elevation));
                     uv.Add(new Vector2(x0 / width, 1 - y0 / height));
                     uv.Add(new Vector2(x1 / width, 1 - y0 / height));
                     uv.Add(new Vector2(x0 / width, 1 - y1 / height));
@@ -324,7 +324,7 @@ namespace PortableTerminal
                         keys.Add(new CombineInstance
                         {
                             mesh = cube,
-                            transform = Matrix4x4.TRS(screen((x0 + x1) * .5f, (y0 + y1) * .5f, .852f), Quaternion.identity, new Vector3((x1 - x0) / width * .5f, .008f, (y1 - y0) / height * depth))
+                            transform = Matrix4x4.TRS(point((x0 + x1) * .5f, (y0 + y1) * .5f, .852f), Quaternion.identity, new Vector3((x1 - x0) / width * .5f, .008f, (y1 - y0) / height * depth))
                         });
                         quad(x0, y0, x1, y1, .8561f);
                     }
@@ -407,18 +407,18 @@ namespace PortableTerminal
                     {
                         throw new FormatException($"{resource} line {number}: expected 12 columns.");
                     }
-                    float[] n = new float[9];
+                    float[] values = new float[9];
                     for (int i = 0; i < 9; i++)
                     {
-                        n[i] = float.Parse(columns[i + 2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                        values[i] = float.Parse(columns[i + 2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
                     }
                     parts.Add(new Part
                     {
                         Shape = columns[0] == "box" ? PrimitiveType.Cube : columns[0] == "cyl" ? PrimitiveType.Cylinder : columns[0] == "sphere" ? PrimitiveType.Sphere : throw new FormatException($"{resource} line {number}: unknown shape '{columns[0]}'."),
                         Material = columns[1],
-                        Position = new Vector3(n[0], n[1], n[2]),
-                        Size = new Vector3(n[3], n[4], n[5]),
-                        Rotation = new Vector3(n[6], n[7], n[8]),
+                        Position = new Vector3(values[0], values[1], values[2]),
+                        Size = new Vector3(values[3], values[4], values[5]),
+                        Rotation = new Vector3(values[6], values[7], values[8]),
                         Name = string.Join(" ", columns, 11, columns.Length - 11)
                     });
                 }

@@ -47,10 +47,10 @@ internal sealed class DeviceState
         state.Id = r.ReadUInt64();
         state.Revision = r.ReadUInt32();
         var deployed = r.ReadByte();
-        var ship = r.ReadByte();
-        if (deployed > 1 || ship > 1) return false;
+        var inShip = r.ReadByte();
+        if (deployed > 1 || inShip > 1) return false;
         state.Deployed = deployed == 1;
-        state.InShip = ship == 1;
+        state.InShip = inShip == 1;
         state.X = r.ReadSingle(); state.Y = r.ReadSingle(); state.Z = r.ReadSingle();
         state.Pitch = r.ReadSingle(); state.Yaw = r.ReadSingle(); state.Roll = r.ReadSingle();
         foreach (var value in new[] { state.X, state.Y, state.Z, state.Pitch, state.Yaw, state.Roll })
