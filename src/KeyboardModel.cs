@@ -27,7 +27,7 @@ namespace PortableTerminal {
                 else if (face.HasProperty("_UnlitColorMap")) face.SetTexture("_UnlitColorMap", atlas);
                 else face.mainTexture = atlas;
                 if (face.HasProperty("_Smoothness")) face.SetFloat("_Smoothness", .15f);
-                face.renderQueue = 2000;
+                face.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Geometry;
 
                 var vertices = new List<Vector3>();
                 var uv = new List<Vector2>();

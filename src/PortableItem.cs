@@ -269,7 +269,7 @@ namespace PortableTerminal
             marker.DeployedModel = new GameObject("Deployed field terminal"); marker.DeployedModel.transform.SetParent(root, false);
             // Both models are doubled in size, and the deployed one is also lifted 0.07 above the
             // root.
-            var deployed = marker.DeployedModel.transform; deployed.localScale = Vector3.one * 2f; deployed.localPosition = new Vector3(0f, .07f, 0f);
+            var deployed = marker.DeployedModel.transform; deployed.localScale = Vector3.one * DisplayLayout.DeployedScale; deployed.localPosition = new Vector3(0f, .07f, 0f);
             BuildParts(deployed, "PortableTerminal.deployed.parts", materials);
             // Called before CombineByMaterial so any MeshFilter it adds under deployed is merged
             // as well.

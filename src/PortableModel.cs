@@ -36,7 +36,7 @@ internal static class PortableModel
         marker.DeployedModel = new GameObject("Deployed field terminal");
         marker.DeployedModel.transform.SetParent(root, false);
         var deployed = marker.DeployedModel.transform;
-        deployed.localScale = Vector3.one * 2f;
+        deployed.localScale = Vector3.one * DisplayLayout.DeployedScale;
         deployed.localPosition = new Vector3(0, .07f, 0);
 
         // A freestanding case: two front and two rear folding legs, not a wall display.
