@@ -1,4 +1,4 @@
-// One test a job (J1-J12), each through the plugin's own entry points: input, frames and messages.
+// One test a job of the plugin, each through the plugin's own entry points: input, frames and messages.
 using System.Linq;
 using GameNetcodeStuff;
 using HarmonyLib;
@@ -15,7 +15,7 @@ namespace PortableTerminal.Tests
     public sealed class JobTests
     {
         [Fact]
-        public void J1_LoadRegistersTheItemAppliesPatchesAndLogs()
+        public void LoadRegistersTheItemAppliesPatchesAndLogs()
         {
             Host();
             Assert.Contains("[Info   :Portable Terminal] Portable Terminal 0.2.2 loaded. Price: 250 credits. Host and all clients must install it.", World.Reports);
@@ -33,7 +33,7 @@ namespace PortableTerminal.Tests
         }
 
         [Fact]
-        public void J3_DeployStandsTheDeviceAheadOnTheFloorUnlessTheShipIsLeaving()
+        public void DeployStandsTheDeviceAheadOnTheFloorUnlessTheShipIsLeaving()
         {
             Host(); Me.transform.eulerAngles = new Vector3(0, 30, 0);
             var item = Grab(); var marker = item.GetComponent<PortableMarker>();
@@ -47,7 +47,7 @@ namespace PortableTerminal.Tests
         }
 
         [Fact]
-        public void J4_HoldingInteractPacksAndPicksUpUnlessInUseOrInventoryFull()
+        public void HoldingInteractPacksAndPicksUpUnlessInUseOrInventoryFull()
         {
             Host(); var marker = Deploy(); var item = marker.GetComponent<GrabbableObject>();
             var slots = Me.ItemSlots; Me.ItemSlots = new[] { Buy(), Buy(), Buy(), Buy() };
@@ -65,7 +65,7 @@ namespace PortableTerminal.Tests
         }
 
         [Fact]
-        public void J5_TappingUsesTheShipTerminalThroughTheDeviceUnlessBusy()
+        public void TappingUsesTheShipTerminalThroughTheDeviceUnlessBusy()
         {
             Host(); var marker = Deploy();
             Ship.terminalInUse = true; Tap(); World.Run(.1f);
@@ -81,7 +81,7 @@ namespace PortableTerminal.Tests
         }
 
         [Fact]
-        public void J6_TheLeaseEndsOnQuitDistanceOrDeathAndPingsKeepIt()
+        public void TheLeaseEndsOnQuitDistanceOrDeathAndPingsKeepIt()
         {
             Host(); var marker = Deploy();
             Use(marker); World.Run(8);
@@ -97,7 +97,7 @@ namespace PortableTerminal.Tests
         }
 
         [Fact]
-        public void J7_WhileLeasedTheShipTriggerIsLockedAndTheDeviceTriggerAnswersOnlyTheBridge()
+        public void WhileLeasedTheShipTriggerIsLockedAndTheDeviceTriggerAnswersOnlyTheBridge()
         {
             Host(); var marker = Deploy(); Use(marker); Ship.QuitTerminal(); World.Run(.1f);
             marker.Trigger.Interact(Me.transform);
@@ -110,7 +110,7 @@ namespace PortableTerminal.Tests
         }
 
         [Fact]
-        public void J8_ASavedDeviceStandsUpAgainAtItsYawSilently()
+        public void ASavedDeviceStandsUpAgainAtItsYawSilently()
         {
             Host(); Me.transform.eulerAngles = new Vector3(0, 90, 0);
             var marker = Deploy(); var place = marker.transform.position;
@@ -126,7 +126,7 @@ namespace PortableTerminal.Tests
         }
 
         [Fact]
-        public void J9_AHeldFoldedDeviceHangsFromItsHandleLevelWithTheBody()
+        public void AHeldFoldedDeviceHangsFromItsHandleLevelWithTheBody()
         {
             Host(); Me.transform.eulerAngles = new Vector3(0, 40, 0); var item = Grab();
             Me.gameplayCamera.transform.localEulerAngles = new Vector3(35, 0, 0); World.Step();
@@ -140,7 +140,7 @@ namespace PortableTerminal.Tests
         }
 
         [Fact]
-        public void J10_LookingAtAStandingDeviceDrawsThePromptAndTheHoldBar()
+        public void LookingAtAStandingDeviceDrawsThePromptAndTheHoldBar()
         {
             Host(); var marker = Deploy();
             Assert.Contains(GUI.Drawn, d => d.Kind == "box");
@@ -155,7 +155,7 @@ namespace PortableTerminal.Tests
         }
 
         [Fact]
-        public void J11_DeployAndFoldPlayTheirClipsAtTheDevice()
+        public void DeployAndFoldPlayTheirClipsAtTheDevice()
         {
             Host(); var marker = Deploy(); var at = marker.transform.position + Vector3.up * 1.6f;
             Assert.True(Saw($"[Sound] Portable terminal open at {at}"));
@@ -164,7 +164,7 @@ namespace PortableTerminal.Tests
         }
 
         [Fact]
-        public void J12_AfterEnablePhysicsTheCollidersFollowThePostureAndSkipPlayers()
+        public void AfterEnablePhysicsTheCollidersFollowThePostureAndSkipPlayers()
         {
             Host(); var marker = Deploy(); var item = marker.GetComponent<GrabbableObject>(); var pickup = marker.GetComponent<BoxCollider>();
             item.EnablePhysics(true);

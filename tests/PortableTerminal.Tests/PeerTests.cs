@@ -18,7 +18,7 @@ namespace PortableTerminal.Tests
         }
 
         [Fact]
-        public void J2_AClientSyncsEveryStateAndClearsAllWhenTheSessionEnds()
+        public void AClientSyncsEveryStateAndClearsAllWhenTheSessionEnds()
         {
             int port = FreePort(); using var host = HostWithStandingDevice(port);
             Client(port);
