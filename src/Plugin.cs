@@ -90,8 +90,8 @@ namespace PortableTerminal
             harmony = new Harmony(Id); harmony.PatchAll();
             // The runner object is hidden and kept across scene loads, and AutoPickup coroutines
             // are started on it.
-            var host = new GameObject("PortableTerminal.Runner"); host.hideFlags = HideFlags.HideAndDontSave; Object.DontDestroyOnLoad(host);
-            runner = host.AddComponent<Runner>();
+            var runnerObject = new GameObject("PortableTerminal.Runner"); runnerObject.hideFlags = HideFlags.HideAndDontSave; Object.DontDestroyOnLoad(runnerObject);
+            runner = runnerObject.AddComponent<Runner>();
             Logger.LogInfo($"Portable Terminal {Version} loaded. Price: 250 credits. Host and all clients must install it.");
         }
         internal void LogInfo(string text) => Logger.LogInfo(text);
@@ -140,10 +140,10 @@ namespace PortableTerminal
             Guard("Terminal session update", Bridge.Tick);
             // The lease owner pings once per second with its token, and the host passes each ping
             // to lease.Touch.
-            if (LeaseOwner == network.LocalClientId && LeaseDevice is ulong held && Time.unscaledTime >= nextHeartbeat)
+            if (LeaseOwner == network.LocalClientId && LeaseDevice is ulong device && Time.unscaledTime >= nextHeartbeat)
             {
                 nextHeartbeat = Time.unscaledTime + 1;
-                Submit(Request.Ping, held, LeaseToken);
+                Submit(Request.Ping, device, LeaseToken);
             }
             Guard("Input update", InputTick);
         }
