@@ -22,7 +22,7 @@ if (args[0] == "host") Session.StartHost(port); else Session.StartClient(port);
 var lines = new BlockingCollection<string>();
 new Thread(() => { string line; while ((line = Console.ReadLine()) != null) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();
 var clock = Stopwatch.StartNew(); long frames = 0; double resume = 0; bool clickHeld = false;
-float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 PlayerControllerB Me() => GameNetworkManager.Instance.localPlayerController;
 while (true)
 {
@@ -47,14 +47,14 @@ void Run(string[] word)
         case "buy":
             var shop = LethalLib.Modules.Items.shopItems[0];
             Console.WriteLine($"[Example] bought {shop.item.itemName} for {shop.price} credits: id {Session.Buy(shop.item).NetworkObjectId}"); break;
-        case "move": me.transform.position = new Vector3(F(word[1]), 0, F(word[2])); break;
-        case "turn": me.transform.eulerAngles = new Vector3(0, F(word[1]), 0); break;
-        case "tilt": me.gameplayCamera.transform.localEulerAngles = new Vector3(F(word[1]), 0, 0); break;
+        case "move": me.transform.position = new Vector3(Number(word[1]), 0, Number(word[2])); break;
+        case "turn": me.transform.eulerAngles = new Vector3(0, Number(word[1]), 0); break;
+        case "tilt": me.gameplayCamera.transform.localEulerAngles = new Vector3(Number(word[1]), 0, 0); break;
         case "press": Controls.Press(Controls.Interact); break;
         case "release": Controls.Release(Controls.Interact); break;
         case "click": Controls.Press(Controls.Activate); clickHeld = true; break;
         case "quit": if (me && me.inTerminalMenu) plugin.ShipTerminal.QuitTerminal(); break;
-        case "wait": resume = Time.time + F(word[1]); break;
+        case "wait": resume = Time.time + Number(word[1]); break;
         case "save": GameNetworkManager.Instance.SaveItemsInShip(); Console.WriteLine("[Example] saved"); break;
         case "load": StartOfRound.Instance.LoadShipGrabbableItems(); Console.WriteLine("[Example] loaded"); break;
         case "leaving": Session.SetShipLeaving(word[1] == "on"); break;

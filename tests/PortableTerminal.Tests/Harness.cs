@@ -25,7 +25,7 @@ namespace PortableTerminal.Tests
         static int mark;
         internal static PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
         internal static Terminal Ship => Plugin.Instance.ShipTerminal;
-        internal static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
+        internal static int FreePort() { var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop(); return port; }
         static void Fresh()
         {
             if (NetworkManager.Singleton && NetworkManager.Singleton.IsListening) Session.Stop();
@@ -67,8 +67,8 @@ namespace PortableTerminal.Tests
             typeof(Plugin).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(Plugin.Instance, args);
         internal static FastBufferReader Payload(params object[] values)
         {
-            var stream = new MemoryStream(); var w = new BinaryWriter(stream);
-            foreach (var v in values) switch (v) { case byte b: w.Write(b); break; case ulong u: w.Write(u); break; case uint u: w.Write(u); break; case float f: w.Write(f); break; case bool b: w.Write(b); break; case byte[] a: w.Write(a); break; }
+            var stream = new MemoryStream(); var writer = new BinaryWriter(stream);
+            foreach (var value in values) switch (value) { case byte b: writer.Write(b); break; case ulong u: writer.Write(u); break; case uint u: writer.Write(u); break; case float f: writer.Write(f); break; case bool b: writer.Write(b); break; case byte[] a: writer.Write(a); break; }
             return new FastBufferReader(stream.ToArray(), Unity.Collections.Allocator.Temp);
         }
     }
